@@ -102,7 +102,7 @@ namespace UtilitiF
             using (Process process = new Process())
             {
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.FileName = Windr + @"\Microsoft.NET\Framework64\v2.0.5072\Ldr64.exe";
+                process.StartInfo.FileName = Windr + @"\Microsoft.NET\Framework64\v2.0.50727\Ldr64.exe";
                 process.StartInfo.Arguments = @"setwow";
                 process.StartInfo.CreateNoWindow = false;
                 try

@@ -83,7 +83,9 @@ namespace UtilitiF
                 }
                 else
                 {
-                    Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers").SetValue(tr.Replace('|', '\\'), "~ RUNASADMIN");
+                    RegistryKey rgyu = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
+                    rgyu.SetValue(tr.Replace('|', '\\'), "~ RUNASADMIN");
+                    rgyu.Close();
                     RegistryKey rgye = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
                     rgye.SetValue(tr.Replace('|', '\\'), "~ RUNASADMIN");
                     rgye.Close();
@@ -165,7 +167,7 @@ namespace UtilitiF
             }
             else
             {
-                path = Etimepath + @"\64bit\";
+                path = System.Environment.Is64BitOperatingSystem ? Etimepath + @"\64bit\" : Currentpath + @"\32bit\";
                 winddir = @"\System32\";
             }
 

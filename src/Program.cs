@@ -10,11 +10,11 @@ namespace UtilitiF
     class Program
     {
         static string Currentpath { get; set; }
-        static string Windr { get; set; }
+        static string Windir { get; set; }
         static string Etimepath { get; set; }
         static void Main(string[] args)
         {
-            Windr = System.Environment.GetEnvironmentVariable("windir");
+            Windir = System.Environment.GetEnvironmentVariable("windir");
             Currentpath = AppDomain.CurrentDomain.BaseDirectory;
             if (System.Environment.Is64BitOperatingSystem)
             {
@@ -104,7 +104,7 @@ namespace UtilitiF
             using (Process process = new Process())
             {
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.FileName = Windr + @"\Microsoft.NET\Framework64\v2.0.50727\Ldr64.exe";
+                process.StartInfo.FileName = Windir + @"\Microsoft.NET\Framework64\v2.0.50727\Ldr64.exe";
                 process.StartInfo.Arguments = @"setwow";
                 process.StartInfo.CreateNoWindow = false;
                 try
@@ -140,8 +140,8 @@ namespace UtilitiF
             using (Process process = new Process())
             {  
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.FileName = Windr + @"\system32\Regsvr32.exe";
-                process.StartInfo.Arguments = Windr + WindDirpath;
+                process.StartInfo.FileName = Windir + @"\system32\Regsvr32.exe";
+                process.StartInfo.Arguments = Windir + WindDirpath;
                 process.StartInfo.CreateNoWindow = false;
                 try
                 {
@@ -178,7 +178,7 @@ namespace UtilitiF
                 foreach (var item in Directory.GetFiles(path, "*.dll"))
                 {
                     string name = Path.GetFileName(item);
-                    File.Copy(item, Windr + winddir + name, true);
+                    File.Copy(item, Windir + winddir + name, true);
                 }
                
             }

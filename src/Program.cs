@@ -48,7 +48,7 @@ namespace UtilitiF
            
         }
        
-        private static string[] SearcheSSL()
+        private static string[] GetInstallerAssemblies()
         {
             string[] Names = null;
             try
@@ -69,7 +69,7 @@ namespace UtilitiF
             string tr = null;
             try
             {
-                foreach (var item in SearcheSSL() ?? new string[0])
+                foreach (var item in GetInstallerAssemblies() ?? new string[0])
                 {
                     if (item.Contains("eTimeTrackLite.exe"))
                     {

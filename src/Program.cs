@@ -66,30 +66,30 @@ namespace UtilitiF
         }
         private static void SetShortcutProperty()
         {
-            string tr = null;
+            string exeAssembly = null;
             try
             {
                 foreach (var item in GetInstallerAssemblies() ?? new string[0])
                 {
                     if (item.Contains("eTimeTrackLite.exe"))
                     {
-                        tr = item;
+                        exeAssembly = item;
                     }
 
                 }
-                if (tr == null)
+                if (exeAssembly == null)
                 {
                     Etimepath = Currentpath;
                 }
                 else
                 {
-                    RegistryKey rgyu = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
-                    rgyu.SetValue(tr.Replace('|', '\\'), "~ RUNASADMIN");
-                    rgyu.Close();
-                    RegistryKey rgye = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
-                    rgye.SetValue(tr.Replace('|', '\\'), "~ RUNASADMIN");
-                    rgye.Close();
-                    Etimepath = tr.Replace('|', '\\').Replace("eTimeTrackLite.exe", "");
+                    RegistryKey userLayers = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
+                    userLayers.SetValue(exeAssembly.Replace('|', '\\'), "~ RUNASADMIN");
+                    userLayers.Close();
+                    RegistryKey machineLayers = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers");
+                    machineLayers.SetValue(exeAssembly.Replace('|', '\\'), "~ RUNASADMIN");
+                    machineLayers.Close();
+                    Etimepath = exeAssembly.Replace('|', '\\').Replace("eTimeTrackLite.exe", "");
                 }
             }
             catch (Exception ex)
